@@ -42,4 +42,28 @@ internal static class Report
             "",
         ]).ReplaceLineEndings("\r\n"); // the file keeps Windows line endings whatever this computer writes
     }
+
+    /// <summary>The computer and each of its printers, as the printers tell them; what has not
+    /// come within <paramref name="wait"/> is left out, and the text says so.</summary>
+    public static string Computer(IPrinters printers, TimeSpan wait)
+    {
+        var told = new List<string>();
+        // The printers are asked on their own thread, so a spooler that hangs holds up only
+        // itself; what it told before the wait ran out is kept.
+        var asking = Task.Run(() =>
+        {
+            lock (told) told.Add(printers.About());
+            foreach (var name in printers.Names())
+            {
+                var about = printers.About(name);
+                lock (told) told.Add(about);
+            }
+        });
+        var done = asking.Wait(wait);
+        lock (told)
+        {
+            if (!done) told.Add($"(No more came in {wait.TotalSeconds:0.#} seconds, so the rest is missing.)");
+            return string.Join("\n\n", told);
+        }
+    }
 }

@@ -21,8 +21,7 @@ public class Frame : ComponentBase
     /// is written as "7.5", never "7,5", which CSS could not read.
     /// </summary>
     private string Shape => FormattableString.Invariant(
-        $"--w: {View.Layout.Paper.Width}; --h: {View.Layout.Paper.Height}; " +
-        $"--tw: {View.Layout.Design.Width}; --th: {View.Layout.Design.Height}; --columns: {View.Layout.Columns}; --rows: {View.Layout.Rows}");
+        $"--w: {View.Layout.Paper.Width}; --h: {View.Layout.Paper.Height}; --tw: {View.Layout.Design.Width}; --th: {View.Layout.Design.Height}; --columns: {View.Layout.Columns}; --rows: {View.Layout.Rows}");
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
