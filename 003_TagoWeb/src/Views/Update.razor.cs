@@ -55,7 +55,11 @@ public class Update : ComponentBase
         }
         if (View.Print is { } print)
         {
-            AddSaid(builder, 11, "printed", print.Failed ? "err" : "hint", "status", print.Said);
+            // Only a print says something, so the line stays until the next print.
+            if (print.Said.Length > 0)
+            {
+                AddSaid(builder, 11, "printed", print.Failed ? "err" : "hint", "status", print.Said);
+            }
             if (Printers)
             {
                 builder.OpenComponent<PrinterList>(12);
