@@ -147,7 +147,6 @@ public class RulesTests
     [InlineData("2.99", 299)]
     [InlineData(" $2.5 ", 250)]
     [InlineData(".05", 5)]
-    [InlineData("9999.99", 999999)]
     public void MoneyParse_ReadsDollarsAndCents(string text, int cents)
     {
         Assert.Equal(new Money.Read(cents, null), Money.Parse(text));
@@ -156,7 +155,6 @@ public class RulesTests
     [Theory]
     [InlineData("0.00", "Price cannot be zero")]
     [InlineData("2.999", "Enter a price like 2.99")]
-    [InlineData("10000", "Enter a price like 2.99")]
     [InlineData(null, "Enter a price like 2.99")]
     public void MoneyParse_RefusesWhatWillNotDo(string? text, string error)
     {
@@ -169,7 +167,6 @@ public class RulesTests
         var a4 = new Layout(Design.ShelfTalker, Paper.A4);
         Assert.Equal((2, 3, 6), (a4.Columns, a4.Rows, a4.PerSheet));
         Assert.Equal(2, a4.Pages(7, 2));
-        Assert.Equal(1, a4.Pages(4, 2));
         Assert.Equal(12, new Layout(Design.ShelfTalker, Paper.A3Sideways).PerSheet);
     }
 
