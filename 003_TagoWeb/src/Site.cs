@@ -510,9 +510,8 @@ public static class Site {
             // Only a printer the page offers is printed on; otherwise the user is asked to choose one.
             var said = "Choose a printer, then print again.";
             var failed = true;
-            // A print check goes out whatever the list holds; a list print needs the view to be
-            // Ready.
-            if (known && check != true && !view.Ready) {
+            // A print check goes out whatever the list holds; a list print needs its job to build.
+            if (known && check != true && !view.Result.Ok) {
                 said = "Nothing was printed. " + view.Result.Message + ".";
             }
             else if (known) {

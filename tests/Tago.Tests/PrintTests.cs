@@ -40,6 +40,17 @@ public class PrintTests
     }
 
     [Fact]
+    public async Task Print_OfAGoodList_WhenTheTagsCannotBeDrawn_SaysWhy()
+    {
+        var missing = Path.Combine(AppContext.BaseDirectory, "no-typst-here");
+        await using var shop = await Shop.Start(new FolderPrinters(printers), "--Typst", missing);
+
+        var reply = await shop.PostText("/print", [.. Shop.List([Shop.Row()]), ("Printer", "Front")]);
+        Assert.Contains($"id=\"printed\" class=\"err\" role=\"status\" hx-swap-oob=\"true\">The program that draws the tags, {missing}, could not be started.", reply);
+        Assert.Empty(Directory.GetFiles(printers, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
     public async Task Print_OnAPrinterNotOffered_AsksForOne()
     {
         await using var shop = await Shop.Start(new FolderPrinters(printers));
