@@ -101,28 +101,7 @@ public class EditProduct : ComponentBase
         builder.OpenElement(39, "select");
         builder.AddAttribute(40, "name", "Unit");
         builder.AddAttribute(41, "aria-describedby", "err-unit");
-        // Each option reuses sequence numbers 42 to 45, as Blazor expects for content repeated in
-        // a loop. The selected attribute is a bool, so only the option equal to Product.Unit
-        // renders it, because false bool attributes are left out.
-        foreach (var unit in Tags.Units)
-        {
-            builder.OpenElement(42, "option");
-            builder.AddAttribute(43, "value", unit.Name);
-            builder.AddAttribute(44, "selected", unit.Name == Product.Unit);
-            builder.AddContent(45, unit.Name);
-            builder.CloseElement();
-        }
-        // When Tags.UnitLabel gives null for the stored unit, this extra option shows that value
-        // as selected. Otherwise the browser would select the first listed unit and submit it
-        // instead.
-        if (Tags.UnitLabel(Product.Unit) is null)
-        {
-            builder.OpenElement(46, "option");
-            builder.AddAttribute(47, "value", Product.Unit);
-            builder.AddAttribute(48, "selected");
-            builder.AddContent(49, Product.Unit);
-            builder.CloseElement();
-        }
+        AddUnitOptions(builder, 42, Product.Unit);
         builder.CloseElement();
         builder.AddMarkupContent(50, "\n          ");
         builder.OpenElement(51, "span");
@@ -239,6 +218,36 @@ public class EditProduct : ComponentBase
         builder.AddAttribute(2, "name", name);
         builder.AddAttribute(3, "value", value);
         builder.CloseElement();
+        builder.CloseRegion();
+    }
+
+    /// <summary>The known units as options, with <paramref name="chosen"/> selected; the print
+    /// list's rows offer the same.</summary>
+    internal static void AddUnitOptions(RenderTreeBuilder builder, int sequence, string chosen)
+    {
+        builder.OpenRegion(sequence);
+        // Each option reuses sequence numbers 0 to 3, as Blazor expects for content repeated in
+        // a loop. The selected attribute is a bool, so only the option equal to chosen
+        // renders it, because false bool attributes are left out.
+        foreach (var unit in Tags.Units)
+        {
+            builder.OpenElement(0, "option");
+            builder.AddAttribute(1, "value", unit.Name);
+            builder.AddAttribute(2, "selected", unit.Name == chosen);
+            builder.AddContent(3, unit.Name);
+            builder.CloseElement();
+        }
+        // When Tags.UnitLabel gives null for the stored unit, this extra option shows that value
+        // as selected. Otherwise the browser would select the first listed unit and submit it
+        // instead.
+        if (Tags.UnitLabel(chosen) is null)
+        {
+            builder.OpenElement(4, "option");
+            builder.AddAttribute(5, "value", chosen);
+            builder.AddAttribute(6, "selected");
+            builder.AddContent(7, chosen);
+            builder.CloseElement();
+        }
         builder.CloseRegion();
     }
 

@@ -43,24 +43,8 @@ public class PrintList : ComponentBase
             builder.OpenElement(14, "select");
             builder.AddAttribute(15, "name", "Unit");
             builder.AddAttribute(16, "aria-label", "Unit");
-            foreach (var unit in Tags.Units)
-            {
-                builder.OpenElement(17, "option");
-                builder.AddAttribute(18, "value", unit.Name);
-                builder.AddAttribute(19, "selected", unit.Name == row.Unit);
-                builder.AddContent(20, unit.Name);
-                builder.CloseElement();
-            }
-            // A unit the rules do not know stays chosen, as on the edit page, so a post does not
-            // quietly change it to the first.
-            if (Tags.UnitLabel(row.Unit) is null)
-            {
-                builder.OpenElement(21, "option");
-                builder.AddAttribute(22, "value", row.Unit);
-                builder.AddAttribute(23, "selected");
-                builder.AddContent(24, row.Unit);
-                builder.CloseElement();
-            }
+            // A unit the rules do not know stays chosen, as on the edit page.
+            EditProduct.AddUnitOptions(builder, 17, row.Unit);
             builder.CloseElement();
             builder.CloseElement();
             AddCell(builder, 25, "Copies", row.Copies, problems, "numeric");
