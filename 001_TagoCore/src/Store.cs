@@ -388,9 +388,10 @@ public sealed class Store
     public bool RemoveProduct(string code)
     {
         using var db = Open();
-        // False when no listed product has the code; otherwise the matching row is deleted from
-        // the table.
-        return Changed(db, "DELETE FROM product WHERE code = $code AND removed = 0", ("$code", code));
+        // False when no listed product has the code; otherwise the matching row is marked removed,
+        // with the time it was, and keeps its id.
+        return Changed(db, "UPDATE product SET removed = 1, changed_at = $now WHERE code = $code AND removed = 0",
+            ("$code", code), ("$now", Now()));
     }
 
     /// <summary>

@@ -17,6 +17,14 @@ public class StoreTests
         Assert.Equal(["Apples", "Pears"], store.Products().Select(product => product.Name));
 
         Assert.True(store.RemoveProduct("1"));
+        using (var db = new SqliteConnection($"Data Source={file};Pooling=False"))
+        {
+            db.Open();
+            using var read = db.CreateCommand();
+            read.CommandText = "SELECT removed FROM product WHERE code = '1'";
+            Assert.Equal(1L, read.ExecuteScalar());
+        }
+
         var again = new Store(file, () => throw new InvalidOperationException("filled twice"));
         Assert.False(again.IsNew);
         Assert.Equal(store.Key, again.Key);
