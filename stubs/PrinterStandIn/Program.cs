@@ -1,4 +1,4 @@
-// A stand-in for the Windows program (002_TagoWindows), not the program itself: it runs the site
+// A stand-in for the Windows program (Tago.Windows), not the program itself: it runs the site
 // as that program does, with a folder of printers (the Printers setting) in place of Windows and
 // its printers, and without the window.
 using Microsoft.Extensions.Configuration;
