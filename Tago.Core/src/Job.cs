@@ -2,9 +2,6 @@
  * Immutable records for printing price tags: a Job holds a Layout, a skip count and tags, while
  * RowResult and JobResult report per-row field errors and job outcomes.
  */
-using System.Collections.Generic;
-using Tago.Core;
-
 namespace Tago.Core
 {
     public sealed record Tag(
@@ -20,15 +17,9 @@ namespace Tago.Core
         string Dates,
         string Loc,
         string Dept);
-}
 
-namespace Tago.Core
-{
     public sealed record Job(Layout Layout, int Skip, IReadOnlyList<Tag> Tags);
-}
 
-namespace Tago.Core
-{
     public sealed record FieldError(string Field, string Message);
 
     /// <summary>
@@ -36,10 +27,6 @@ namespace Tago.Core
     /// </summary>
     public sealed record RowResult(Tag Tag, int Copies, IReadOnlyList<FieldError> Errors)
     { public bool Ok => Tag is not null; }
-}
-
-namespace Tago.Core
-{
 
     /// <summary>
     /// Ok is true whenever Job is non-null, whatever Message, TagCount or Pages hold.
