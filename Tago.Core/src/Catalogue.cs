@@ -98,23 +98,22 @@ public static class Catalogue
     /// first, then matches by name or code, then by category.</summary>
     public static IEnumerable<Product> Search(IEnumerable<Product> products, string? words)
     {
-        var all = products;
         words = (words ?? "").Trim();
-        if (words.Length == 0) return all;
+        if (words.Length == 0) return products;
 
-        bool ExactCase(Product product) => product.Name.Contains(words, StringComparison.OrdinalIgnoreCase)
+        bool NameOrCode(Product product) => product.Name.Contains(words, StringComparison.OrdinalIgnoreCase)
             || product.Code.Contains(words, StringComparison.Ordinal);
 
-        bool AnyCase(Product product) => ExactCase(product)
+        bool AnyField(Product product) => NameOrCode(product)
             || product.Category.Contains(words, StringComparison.OrdinalIgnoreCase);
 
         // Keeps matches on name, code or category. The sorts are stable, so an exact code comes
         // first, then name or code matches, then category-only matches, each in input order. Code
         // is matched with case, name and category without.
-        return all
-            .Where(AnyCase)
+        return products
+            .Where(AnyField)
             .OrderByDescending(product => product.Code == words)
-            .ThenByDescending(product => ExactCase(product));
+            .ThenByDescending(product => NameOrCode(product));
     }
 
     /// <summary>Regroup by category, in name order (the uncategorised last), keeping their order

@@ -13,7 +13,7 @@ public sealed record Paper(string Key, string Name, double Width, double Height)
     public static IReadOnlyList<Paper> All { get; } = new[] { A4, A3Sideways };
 
     /// <summary>The paper the stored key names, or null if none does.</summary>
-    public static Paper Find(string key) => All.FirstOrDefault(paper => paper.Key == key);
+    public static Paper? Find(string key) => All.FirstOrDefault(paper => paper.Key == key);
 }
 
 /// <summary>A design the shop prints, with the file it comes from.</summary>

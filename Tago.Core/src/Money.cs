@@ -26,10 +26,10 @@ public static class Money
         var match = System.Text.RegularExpressions.Regex.Match((text ?? "").Trim(), @"^\$?(?:([0-9]{1,4})(?:\.([0-9]{1,2}))?|\.([0-9]{1,2}))\z");
         if (match.Success is false) return new Read(0, Message);
         int dollars = match.Groups[1].Success ? int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
-        string tenths = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
+        string centFigures = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
         // One figure of cents counts as tenths: $2.5 pads to 50 and gives 250, and .05 gives 5.
         // The largest price, 9999.99, is 999999 cents.
-        int cents = dollars * 100 + (tenths.Length == 0 ? 0 : int.Parse(tenths.PadRight(2, '0'), CultureInfo.InvariantCulture));
+        int cents = dollars * 100 + (centFigures.Length == 0 ? 0 : int.Parse(centFigures.PadRight(2, '0'), CultureInfo.InvariantCulture));
         return cents == 0 ? new Read(0, "Price cannot be zero") : new Read(cents, null);
     }
 
