@@ -15,7 +15,7 @@ internal static class Report
 {
     public const string FileName = "tago-report.txt";
 
-    /// <summary>The report from its three halves - the chosen printer's name
+    /// <summary>The report from its three parts - the chosen printer's name
     /// (empty when nobody has chosen yet), the text on the computer and its
     /// printers, and the notes on what went wrong.</summary>
     public static string Text(string chosen, string computer, string wentWrong)

@@ -17,7 +17,6 @@ using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.HttpResults;
-using Microsoft.AspNetCore.StaticFiles;
 using Tago.Core;
 using Tago.Web.Views;
 
@@ -49,11 +48,11 @@ public static class Site {
     public static WebApplication Build(string[] args, IPrinters? printers = null) {
         // These locals are captured by the local functions and endpoints below, and most are only
         // assigned after the app is built.
-        var first = null as string;
-        var store = null as Store;
+        string? catalogue = null;
+        Store? store = null;
         var listLife = TimeSpan.FromDays(90);
-        var typst = null as Typst;
-        var antiforgery = null as IAntiforgery;
+        Typst? typst = null;
+        IAntiforgery? antiforgery = null;
         // Cache for the print check PDF, filled on first use by printCheckPdf.
         byte[]? printCheck = null;
 
@@ -94,17 +93,17 @@ public static class Site {
 
         // The catalogue path is only read through the lambda handed to Store, which is called to
         // fill a new database.
-        first = app.Configuration["Catalogue"] ?? Path.Combine(beside, "samples", "products.csv");
+        catalogue = app.Configuration["Catalogue"] ?? Path.Combine(beside, "samples", "products.csv");
         store = new Store(app.Configuration["Database"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "tago", "shop.db"),
-            () => Catalogue.Load(first));
+            () => Catalogue.Load(catalogue));
         // Lists are forgotten with the same 90-day life the list cookie is given, once, at
         // startup.
         store.ForgetLists(listLife);
         if (store.IsNew) {
-            app.Logger.LogInformation("New database: {Count} products added from {File}", store.CountProducts(), first);
+            app.Logger.LogInformation("New database: {Count} products added from {File}", store.CountProducts(), catalogue);
         }
         else if (app.Configuration["Catalogue"] is not null) {
-            app.Logger.LogWarning("{File} was not read: the database is not a new one", first);
+            app.Logger.LogWarning("{File} was not read: the database is not a new one", catalogue);
         }
         app.Logger.LogInformation("Database: {File}", store.FileName);
         // The troubles provider is only added to logging when printers exist; the report endpoint
@@ -114,8 +113,8 @@ public static class Site {
 
         static RazorComponentResult<T> render<T>(object parameters) where T : Microsoft.AspNetCore.Components.IComponent => new(parameters);
 
-        /// <summary>The type in use, and the paper, both from the list, so a page always sizes its sheet the way its own print does.</summary>
-        static Layout design(ListState state) => new(Design.ShelfTalker, Paper.Find(state.Paper) ?? Paper.A4);
+        /// <summary>The design in use, and the paper, both from the list, so a page always sizes its sheet the way its own print does.</summary>
+        static Layout layout(ListState state) => new(Design.ShelfTalker, Paper.Find(state.Paper) ?? Paper.A4);
 
         /// <summary>Enough entropy to tell one new row from another.</summary>
         static string token() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(6));
@@ -245,8 +244,8 @@ public static class Site {
                 Dept = cell("Dept", row),
             }).ToList();
             // Skip and Page that do not parse become 0; draw later clamps the page into range.
-            int.TryParse((string?)form["Skip"], out var skip);
-            int.TryParse((string?)form["Page"], out var page);
+            int.TryParse(form["Skip"], out var skip);
+            int.TryParse(form["Page"], out var page);
             var posted = form["Paper"];
             var paper = posted.Count == 1 && posted[0] is { Length: > 0 } named ? named : listFor(context).Paper;
             // A paper name Paper.Find does not know makes the whole form invalid.
@@ -261,7 +260,7 @@ public static class Site {
             // Rows without a key get a random token here, so the remove endpoint can name them;
             // rows that have one keep it.
             state = state with { Rows = state.Rows.Select(row => row.Key.Length > 0 ? row : row with { Key = token() }).ToList() };
-            var result = Tags.BuildJob(state.Rows, design(state), state.Skip, Tags.DayMonth(DateTime.Now));
+            var result = Tags.BuildJob(state.Rows, layout(state), state.Skip, Tags.DayMonth(DateTime.Now));
             // The page is clamped into 1..Pages: with 3 pages, Page 7 becomes 3, and with no pages
             // it becomes 1.
             var page = Math.Clamp(state.Page, 1, Math.Max(result.Pages, 1));
@@ -273,7 +272,7 @@ public static class Site {
                 try { svg = Encoding.UTF8.GetString(await typst.RenderAsync(result.Job, SheetFormat.Svg, page, context.RequestAborted)); }
                 catch (RenderException failed) { problem = failed.Message; }
             }
-            return new ListView(state.Rows, design(state), state.Skip, page, result, svg, problem, await printView(context), false);
+            return new ListView(state.Rows, layout(state), state.Skip, page, result, svg, problem, await printView(context), false);
         }
 
         /// <summary>The printers to offer, and the one to show as chosen. Null without printers.</summary>
@@ -353,7 +352,7 @@ public static class Site {
         app.MapGet("/product", (HttpContext context, string? code) =>
             code is not null && store.FindProduct(code) is { } found
                 ? editPage(context, found, found.Code)
-                : editPage(context, new Product(code?.Trim() ?? "", "", Tags.Units[0].Item1, "", "", "", "", "", ""), ""));
+                : editPage(context, new Product(code?.Trim() ?? "", "", Tags.Units[0].Name, "", "", "", "", "", ""), ""));
 
         app.MapPost("/product", async (HttpContext context) => {
             if (!context.Request.HasFormContentType) return Results.BadRequest();
@@ -477,10 +476,10 @@ public static class Site {
             if (state is null) return Results.BadRequest();
             // The PDF is built from the posted list as it stands, all pages, and the list is not
             // saved.
-            var result = Tags.BuildJob(state.Rows, design(state), state.Skip, Tags.DayMonth(DateTime.Now));
+            var result = Tags.BuildJob(state.Rows, layout(state), state.Skip, Tags.DayMonth(DateTime.Now));
             if (!result.Ok) return Results.Text(result.Message + ". Close this tab and go back to the list.", statusCode: StatusCodes.Status422UnprocessableEntity);
 
-            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var clock = Stopwatch.StartNew();
             byte[] bytes;
             try { bytes = await typst.RenderAsync(result.Job, SheetFormat.Pdf, null, context.RequestAborted); }
             catch (RenderException problem) { return Results.Text(problem.Message, statusCode: StatusCodes.Status500InternalServerError); }
@@ -502,8 +501,7 @@ public static class Site {
             if (state is null) return Results.BadRequest();
             var view = await listPage(context, state);
 
-            var chosen = await chosenPrinter(context);
-            var printer = chosen ?? "";
+            var printer = await chosenPrinter(context) ?? "";
             // Print is not null here, since printers exist past the check above.
             var known = view.Print!.Printers.Contains(printer);
 
@@ -521,7 +519,7 @@ public static class Site {
                     var bytes = check == true ? await printCheckPdf() : await typst.RenderAsync(view.Result.Job, SheetFormat.Pdf, null, context.RequestAborted);
                     printers.Print(bytes, printer);
                     var what = check == true ? "the print check" : $"{view.Result.Pages} sheet{(view.Result.Pages == 1 ? "" : "s")}";
-                    said = $"Sent {what} to {printer} at {DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture)}.";
+                    said = $"Sent {what} to {printer} at {now()}.";
                     failed = false;
                 }
                 catch (Exception problem) when (problem is RenderException or PrintException) {
@@ -547,14 +545,14 @@ public static class Site {
                 : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             // The trailing separator is trimmed so a folder given as reports/ is still named
             // reports.
-            var named_as = folder.Length > 0 ? Path.GetFileName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder))) : "desktop";
-            if (await writeReport(folder) is not { } failed) return note($"Saved {Report.FileName} in the {named_as} folder at {now()}.");
+            var folderName = folder.Length > 0 ? Path.GetFileName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder))) : "desktop";
+            if (await writeReport(folder) is null) return note($"Saved {Report.FileName} in the {folderName} folder at {now()}.");
             // The database's folder is one this app writes to already.
             var beside = Path.GetDirectoryName(Path.GetFullPath(store.FileName))!;
             // If the fallback also fails, its error is the one shown.
             return await writeReport(beside) is { } problem
                 ? note("The report could not be saved: " + problem.Message)
-                : note($"The {named_as} folder would not take it, so {Report.FileName} is in {beside} (saved at {now()}).");
+                : note($"The {folderName} folder would not take it, so {Report.FileName} is in {beside} (saved at {now()}).");
 
             // Returns the error instead of throwing, so the caller can try the next folder;
             // DirectoryNotFoundException is an IOException and is caught too.

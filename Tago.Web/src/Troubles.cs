@@ -19,7 +19,7 @@ public sealed partial class Troubles(string file) : ILoggerProvider, ILogger {
     /// <summary>
     /// Full path of the notes file; a sibling with ".new" appended is used while rewriting it.
     /// </summary>
-    private string df = file;
+    private string path = file;
 
     /// How many notes are kept; the oldest go first once the file is full.
     private const int Most = 40;
@@ -51,7 +51,7 @@ public sealed partial class Troubles(string file) : ILoggerProvider, ILogger {
 
     /// What the notes say, oldest first; whatever cannot be read now comes back empty.
     public string Kept() {
-        using var c = oneAtATime.EnterScope();
+        using var held = oneAtATime.EnterScope();
         try { return Read(); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ""; }
     }
 
@@ -62,7 +62,7 @@ public sealed partial class Troubles(string file) : ILoggerProvider, ILogger {
         // would split this note in two on the next read.
         var text = string.Join('\n', what.ReplaceLineEndings("\n").Split('\n').Where(line => line.Trim().Length > 0).Select(line => line.TrimEnd()));
         if (text.Length > Longest) text = text[..Longest].TrimEnd() + "\n(cut short)";
-        using var c = oneAtATime.EnterScope();
+        using var held = oneAtATime.EnterScope();
         try {
             var notes = Read().Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
                 .Select(note => note.Trim('\n').Split('\n', 2))
@@ -79,15 +79,15 @@ public sealed partial class Troubles(string file) : ILoggerProvider, ILogger {
             }
             var day = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             notes.Add([count > 1 ? $"{day}, {count} times in a row" : day, text]);
-            Directory.CreateDirectory(Path.GetDirectoryName(df)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // The file is written whole under another name and then moved over the old one, so it
             // is never left half written; TakeLast drops all but the newest 40 notes.
-            File.WriteAllText($"{df}.new", string.Join("\n\n", notes.TakeLast(Most).Select(note => note[0] + "\n" + note[1])) + "\n");
-            File.Move($"{df}.new", df, overwrite: true);
+            File.WriteAllText($"{path}.new", string.Join("\n\n", notes.TakeLast(Most).Select(note => note[0] + "\n" + note[1])) + "\n");
+            File.Move($"{path}.new", path, overwrite: true);
         } catch { }
     }
 
-    private string Read() => File.Exists(df) ? File.ReadAllText(df) : "";
+    private string Read() => File.Exists(path) ? File.ReadAllText(path) : "";
 
     /// Where a burst is counted on the note's date line.
     [GeneratedRegex(@", (\d{1,9}) times in a row$")]

@@ -8,7 +8,6 @@
  */
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Tago.Core;
 
@@ -35,7 +34,7 @@ public class CreateTags : ComponentBase {
 		__builder.OpenElement(1, "html");
 		__builder.AddAttribute(2, "lang", "en");
 		__builder.OpenComponent<Head>(3);
-		__builder.AddComponentParameter(4, "Title", (object?)("Create Tags"));
+		__builder.AddComponentParameter(4, "Title", "Create Tags");
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(5, "\n");
 		__builder.OpenElement(6, "body");
@@ -48,9 +47,9 @@ public class CreateTags : ComponentBase {
 		__builder.AddAttribute(9, "hx-on::send-error", "htmx.find('#trouble').hidden = false");
 		__builder.AddMarkupContent(10, "<p id=\"trouble\" role=\"alert\" hidden>\n  Something did not get through just now. If what you did is not on the page, do it again.\n  <button type=\"button\" class=\"quiet\" hx-on:click=\"this.parentElement.hidden = true\">OK</button></p>\n");
 		__builder.OpenComponent<TopBar>(11);
-		__builder.AddComponentParameter(12, "On", (object?)("Create Tags"));
+		__builder.AddComponentParameter(12, "On", "Create Tags");
 		// The antiforgery token is handed to the top bar only when printing is available.
-		__builder.AddComponentParameter(13, "Report", (object?)(View.Print == null ? null : Token));
+		__builder.AddComponentParameter(13, "Report", View.Print == null ? null : Token);
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(14, "\n");
 		__builder.OpenElement(15, "main");
@@ -78,14 +77,14 @@ public class CreateTags : ComponentBase {
 		// one still in flight.
 		__builder.AddMarkupContent(28, "<input type=\"search\" name=\"q\" id=\"search\" placeholder=\"Search by name or code\" aria-label=\"Search products\" autofocus autocomplete=\"off\" hx-get=\"/products\" hx-trigger=\"input changed delay:150ms\" hx-target=\"#products\" hx-swap=\"outerHTML\" hx-sync=\"this:replace\">\n      ");
 		__builder.OpenComponent<Said>(29);
-		__builder.AddComponentParameter(30, "Id", (object?)("found"));
-		__builder.AddComponentParameter(31, "Class", (object?)("hint"));
-		__builder.AddComponentParameter(32, "Role", (object?)("status"));
-		__builder.AddComponentParameter(33, "Text", (object?)(Found));
+		__builder.AddComponentParameter(30, "Id", "found");
+		__builder.AddComponentParameter(31, "Class", "hint");
+		__builder.AddComponentParameter(32, "Role", "status");
+		__builder.AddComponentParameter(33, "Text", Found);
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(34, "\n      ");
 		__builder.OpenComponent<Products>(35);
-		__builder.AddComponentParameter(36, "List", (object?)(Products));
+		__builder.AddComponentParameter(36, "List", Products);
 		__builder.CloseComponent();
 		__builder.CloseElement();
 		__builder.CloseElement();
@@ -112,12 +111,12 @@ public class CreateTags : ComponentBase {
 		__builder.OpenElement(51, "input");
 		__builder.AddAttribute(52, "type", "hidden");
 		// The token field travels with both the htmx posts and the native PDF submit.
-		__builder.AddAttribute(53, "name", (string?)(Token.FormFieldName));
-		__builder.AddAttribute(54, "value", (string?)(Token.RequestToken));
+		__builder.AddAttribute(53, "name", Token.FormFieldName);
+		__builder.AddAttribute(54, "value", Token.RequestToken);
 		__builder.CloseElement();
 		__builder.AddMarkupContent(55, "\n    ");
 		__builder.OpenComponent<PrintList>(56);
-		__builder.AddComponentParameter(57, "View", (object?)(View));
+		__builder.AddComponentParameter(57, "View", View);
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(58, "\n\n    ");
 		__builder.OpenElement(59, "section");
@@ -131,8 +130,8 @@ public class CreateTags : ComponentBase {
 		// next button, 1.
 		__builder.AddMarkupContent(66, "<button type=\"button\" class=\"quiet\" id=\"prev\" aria-label=\"Previous sheet\" hx-post=\"/list?step=-1\">&lsaquo;</button>\n          ");
 		__builder.OpenComponent<Said>(67);
-		__builder.AddComponentParameter(68, "Id", (object?)("count"));
-		__builder.AddComponentParameter(69, "Text", (object?)(View.Count));
+		__builder.AddComponentParameter(68, "Id", "count");
+		__builder.AddComponentParameter(69, "Text", View.Count);
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(70, "\n          ");
 		__builder.AddMarkupContent(71, "<button type=\"button\" class=\"quiet\" id=\"next\" aria-label=\"Next sheet\" hx-post=\"/list?step=1\">&rsaquo;</button>");
@@ -146,7 +145,7 @@ public class CreateTags : ComponentBase {
 		__builder.CloseElement();
 		__builder.AddMarkupContent(73, "\n      ");
 		__builder.OpenComponent<Frame>(74);
-		__builder.AddComponentParameter(75, "View", (object?)(View));
+		__builder.AddComponentParameter(75, "View", View);
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(76, "\n      ");
 		__builder.AddMarkupContent(77, "<p class=\"hint\">Sheet part used? Click the first free place on the sheet.</p>");
@@ -193,7 +192,7 @@ public class CreateTags : ComponentBase {
 			// With no printers found, both print buttons start disabled.
 			var offline = View.Print.Printers.Count == 0;
 			__builder.OpenComponent<PrinterList>(101);
-			__builder.AddComponentParameter(102, "Print", (object?)(View.Print));
+			__builder.AddComponentParameter(102, "Print", View.Print);
 			__builder.CloseComponent();
 			__builder.AddMarkupContent(103, "\n        ");
 			__builder.OpenElement(104, "button");
@@ -205,16 +204,16 @@ public class CreateTags : ComponentBase {
 			// together keep repeated clicks from sending extra print jobs.
 			__builder.AddAttribute(109, "hx-trigger", "click[!this.classList.contains('busy')] throttle:1s");
 			__builder.AddAttribute(110, "hx-disabled-elt", "this");
-			__builder.AddAttribute(111, "disabled", (object?)(offline));
+			__builder.AddAttribute(111, "disabled", offline);
 			__builder.AddAttribute(112, "title", "On a new printer, print the check sheet once and measure it with a ruler");
 			__builder.AddContent(113, "Print the check sheet");
 			__builder.CloseElement();
 			__builder.AddMarkupContent(114, "\n        ");
 			__builder.OpenComponent<Said>(115);
-			__builder.AddComponentParameter(116, "Id", (object?)("printed"));
-			__builder.AddComponentParameter(117, "Class", (object?)("hint"));
-			__builder.AddComponentParameter(118, "Role", (object?)("status"));
-			__builder.AddComponentParameter(119, "Text", (object?)(""));
+			__builder.AddComponentParameter(116, "Id", "printed");
+			__builder.AddComponentParameter(117, "Class", "hint");
+			__builder.AddComponentParameter(118, "Role", "status");
+			__builder.AddComponentParameter(119, "Text", "");
 			__builder.CloseComponent();
 			__builder.AddMarkupContent(120, "\n        ");
 			__builder.OpenElement(121, "button");
@@ -223,7 +222,7 @@ public class CreateTags : ComponentBase {
 			__builder.AddAttribute(124, "hx-post", "/print");
 			__builder.AddAttribute(125, "hx-trigger", "click[!this.classList.contains('busy')] throttle:1s");
 			__builder.AddAttribute(126, "hx-disabled-elt", "this");
-			__builder.AddAttribute(127, "disabled", (object?)(offline));
+			__builder.AddAttribute(127, "disabled", offline);
 			__builder.AddContent(128, "Print");
 			__builder.CloseElement();
 		}

@@ -4,7 +4,6 @@
  * inside. Below it comes a radio group with one start position per slot on a sheet. When Swap is
  * set, hx-swap-oob lets htmx replace the existing #frame element from a response.
  */
-using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
@@ -50,9 +49,8 @@ public class Frame : ComponentBase
         // while the label shows it plus one, so slot 0 reads "Start at 1". Only the slot equal to
         // View.Skip is checked, and if Skip is outside that range no radio is. A PerSheet of 0
         // leaves the group empty.
-        for (var slot = 0; slot < View.Layout.PerSheet; slot++)
+        for (var place = 0; place < View.Layout.PerSheet; place++)
         {
-            var place = slot;
             var number = place + 1;
             builder.OpenElement(16, "label");
             builder.OpenElement(17, "input");
