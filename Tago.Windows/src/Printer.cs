@@ -52,7 +52,7 @@ public sealed class Printer : IPrinters
     #pragma warning restore SYSLIB1054
 
     // One print job at a time, whichever thread asks.
-    private static readonly System.Threading.Lock OneAtATime = new();
+    private static readonly Lock OneAtATime = new();
 
     /// <summary>
     /// When set, the job is written to this file instead of reaching the printer; Program sets it
@@ -102,8 +102,8 @@ public sealed class Printer : IPrinters
         // PDFium reads from this buffer for as long as the document is open, so it is pinned to
         // keep the garbage collector from moving it, and it is freed only after
         // FPDF_CloseDocument.
-        var at = GCHandle.Alloc(pdf, GCHandleType.Pinned);
-        var document = FPDF_LoadMemDocument(at.AddrOfPinnedObject(), pdf.Length, 0);
+        var pinned = GCHandle.Alloc(pdf, GCHandleType.Pinned);
+        var document = FPDF_LoadMemDocument(pinned.AddrOfPinnedObject(), pdf.Length, 0);
         try
         {
             if (document == 0) throw new PrintException("The PDF could not be read, so nothing was printed.");
@@ -119,7 +119,7 @@ public sealed class Printer : IPrinters
                 // see the same index, and only PrintPage moves it on.
                 var page = 0;
 
-                job.QueryPageSettings += (_, grade) => { (grade.PageSettings.PaperSize, grade.PageSettings.Landscape) = Paper(job.PrinterSettings, document, page); };
+                job.QueryPageSettings += (_, asked) => { (asked.PageSettings.PaperSize, asked.PageSettings.Landscape) = Paper(job.PrinterSettings, document, page); };
                 // HasMorePages stays true until the counter reaches the page count, so a
                 // three-page PDF gets three PrintPage calls, with page 0, 1 and 2.
                 job.PrintPage += (_, sheet) => { Draw(document, page, sheet.Graphics!); sheet.HasMorePages = ++page < FPDF_GetPageCount(document); };
@@ -128,14 +128,14 @@ public sealed class Printer : IPrinters
                 // before every page was drawn, and that is reported as a cancel.
                 if (page < FPDF_GetPageCount(document)) throw new PrintException($"The print on {printer} was cancelled.");
             }
-            finally { job?.Dispose(); }
+            finally { job.Dispose(); }
         }
         finally
         {
             // The document is closed before the pin is freed, because PDFium may read the bytes
             // until then.
             if (document != 0) FPDF_CloseDocument(document);
-            at.Free();
+            pinned.Free();
         }
     }
 

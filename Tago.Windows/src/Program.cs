@@ -12,7 +12,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Tago.Core;
 using Tago.Web;
 using Velopack;
 
@@ -69,8 +68,8 @@ internal static class Program
         {
             // The environment's own data is kept beside the database rather than where WebView2
             // would put it by default.
-            var tokio = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(site.Configuration["Database"]!))!, "window");
-            var environment = await CoreWebView2Environment.CreateAsync(null, tokio, null);
+            var windowData = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(site.Configuration["Database"]!))!, "window");
+            var environment = await CoreWebView2Environment.CreateAsync(null, windowData, null);
             await page.EnsureCoreWebView2Async(environment);
             page.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
             page.CoreWebView2.Settings.AreDevToolsEnabled = false;
@@ -112,19 +111,19 @@ internal static class Program
     {
         // The command line's Updates wins over the Updates metadata; with neither, no update is
         // looked for.
-        var pump_strops = new ConfigurationBuilder().AddCommandLine(args).Build()["Updates"] ?? Told("Updates");
-        if (string.IsNullOrWhiteSpace(pump_strops)) return null;
+        var feed = new ConfigurationBuilder().AddCommandLine(args).Build()["Updates"] ?? Told("Updates");
+        if (string.IsNullOrWhiteSpace(feed)) return null;
 
-        var winex = new UpdateManager(pump_strops);
+        var manager = new UpdateManager(feed);
         // False when tago is not running from a Velopack install, and then nothing is checked.
-        if (!winex.IsInstalled) return null;
+        if (!manager.IsInstalled) return null;
 
-        var newer = await winex.CheckForUpdatesAsync();
+        var newer = await manager.CheckForUpdatesAsync();
         if (newer is null) return null;
 
         // The update is only downloaded here; nothing applies it, which is why the title says it
         // starts the next time.
-        await winex.DownloadUpdatesAsync(newer);
+        await manager.DownloadUpdatesAsync(newer);
         return newer.TargetFullRelease.Version.ToString();
     }
 
@@ -149,7 +148,7 @@ internal static class Program
         // broken start into a working one.
         try { if (fetching.Wait(TimeSpan.FromSeconds(30)) && fetching.Result is { } newer) why += $"\n\nA newer tago, {newer}, has been fetched and may put this right. Please open tago again."; } catch (AggregateException) { }
 
-        System.Windows.Forms.MessageBox.Show(why, "tago did not start", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        MessageBox.Show(why, "tago did not start", MessageBoxButtons.OK, MessageBoxIcon.Error);
         return 1;
     }
 }
